@@ -19,4 +19,16 @@ public class ProgramTests
   {
     Assert.Equal(0, RunProgram("--self-test"));
   }
+
+  [Fact]
+  public void SmokeRenderWritesTheWindowImage()
+  {
+    string file = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N") + ".png");
+    Assert.Equal(0, RunProgram("--smoke-render \"" + file + "\""));
+    using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(file))
+    {
+      Assert.True(image.Width >= 756);
+      Assert.True(image.Height >= 890);
+    }
+  }
 }
