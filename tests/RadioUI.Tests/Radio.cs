@@ -46,9 +46,9 @@ sealed class Radio : IDisposable
     if (show) Form.Show();
   }
 
-  internal void Connect(string server, string key = Key)
+  internal void Connect(string server)
   {
-    Field<TextBox>("code").Text = Code(server, key);
+    Field<TextBox>("code").Text = Code(server, Key);
     Click("Connect");
   }
 
