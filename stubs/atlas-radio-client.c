@@ -3,7 +3,8 @@
  * started with -config <config.json>, it reads that file once a second and writes status.json in
  * the same folder. A paused config reports DISCONNECTED; otherwise dcs.json in that folder, a JSON
  * object that stands in for what DCS reports, makes it CONNECTED with every field of dcs.json
- * copied in, and without dcs.json it reports WAITING_DCS. Build it with gcc to RadioUI's
+ * copied in, and without dcs.json it reports WAITING_DCS. Likewise route.json, when present, is
+ * copied to route-load-status.json with a fresh updated. Build it with gcc to RadioUI's
  * WorkerPath: RadioUI finds a running worker by process name and module path. */
 #include <ctype.h>
 #include <stdio.h>
@@ -49,6 +50,37 @@ static size_t string_token(const char *text)
   return text[length] == '"' ? length + 1 : 0;
 }
 
+/* The fields of the JSON object in folder/name, without its braces, or NULL; *text is to be freed. */
+static char *object_fields(const char *folder, const char *name, char **text)
+{
+  char path[4096];
+  snprintf(path, sizeof path, "%s/%s", folder, name);
+  char *fields = *text = read_file(path);
+  if (!fields) return NULL;
+  while (isspace((unsigned char)*fields)) fields++;
+  char *end = fields + strlen(fields);
+  while (end > fields && isspace((unsigned char)end[-1])) end--;
+  if (*fields != '{' || end == fields || end[-1] != '}') return NULL;
+  end[-1] = 0;
+  return fields + 1;
+}
+
+/* Writes folder/name through a temp file and rename: the copied fields, then the worker's own
+ * fields, which come last so they stand over any of the same name. */
+static void write_object(const char *folder, const char *name, const char *fields, const char *own)
+{
+  char path[4096], temp[4096];
+  snprintf(path, sizeof path, "%s/%s", folder, name);
+  snprintf(temp, sizeof temp, "%s/%s.tmp", folder, name);
+  FILE *out = fopen(temp, "wb");
+  if (!out) return;
+  fputc('{', out);
+  if (fields && strspn(fields, " \t\r\n") < strlen(fields)) fprintf(out, "%s,", fields);
+  fprintf(out, "%s}", own);
+  fclose(out);
+  rename(temp, path);
+}
+
 static void write_status(const char *folder, const char *config_path)
 {
   char *config = read_file(config_path);
@@ -57,41 +89,32 @@ static void write_status(const char *folder, const char *config_path)
   size_t server_length = server ? string_token(server) : 0;
   if (!server_length) { server = "\"\""; server_length = 2; }
 
-  char path[4096], temp[4096];
-  snprintf(path, sizeof path, "%s/dcs.json", folder);
-  char *dcs = read_file(path), *fields = NULL;
-  if (dcs)
-  {
-    /* The fields of the object, without its braces. */
-    fields = dcs;
-    while (isspace((unsigned char)*fields)) fields++;
-    char *end = fields + strlen(fields);
-    while (end > fields && isspace((unsigned char)end[-1])) end--;
-    if (*fields == '{' && end > fields && end[-1] == '}') { fields++; end[-1] = 0; }
-    else fields = NULL;
-  }
-
+  char *dcs, *fields = object_fields(folder, "dcs.json", &dcs);
   const char *state, *detail;
   if (paused && strncmp(paused, "true", 4) == 0)
   { state = "DISCONNECTED"; detail = "Radio was disconnected by you. Paste a code or press Connect to resume."; fields = NULL; }
   else if (fields) { state = "CONNECTED"; detail = "Authenticated with ATLAS and linked to DCS."; }
   else { state = "WAITING_DCS"; detail = "Authenticated with ATLAS. Start DCS to link your aircraft."; }
 
-  snprintf(path, sizeof path, "%s/status.json", folder);
-  snprintf(temp, sizeof temp, "%s/status.json.tmp", folder);
-  FILE *out = fopen(temp, "wb");
-  if (out)
-  {
-    fputc('{', out);
-    /* The worker's own fields come last, so they stand over any of the same name in dcs.json. */
-    if (fields && strspn(fields, " \t\r\n") < strlen(fields)) fprintf(out, "%s,", fields);
-    fprintf(out, "\"updated\":%ld,\"state\":\"%s\",\"detail\":\"%s\",\"server\":%.*s}",
-            (long)time(NULL), state, detail, (int)server_length, server);
-    fclose(out);
-    rename(temp, path);
-  }
+  char own[8192];
+  snprintf(own, sizeof own, "\"updated\":%ld,\"state\":\"%s\",\"detail\":\"%s\",\"server\":%.*s",
+           (long)time(NULL), state, detail, (int)server_length, server);
+  write_object(folder, "status.json", fields, own);
   free(dcs);
   free(config);
+}
+
+/* route.json, when present, stands in for what the ATLAS server and the DCS DTC loader report
+ * about accepted-route preparation: its fields go to route-load-status.json with a fresh updated. */
+static void write_route_status(const char *folder)
+{
+  char *route, *fields = object_fields(folder, "route.json", &route), own[64];
+  if (fields)
+  {
+    snprintf(own, sizeof own, "\"updated\":%ld", (long)time(NULL));
+    write_object(folder, "route-load-status.json", fields, own);
+  }
+  free(route);
 }
 
 int main(int argc, char **argv)
@@ -108,6 +131,7 @@ int main(int argc, char **argv)
   for (;;)
   {
     write_status(folder, config_path);
+    write_route_status(folder);
     sleep(1);
   }
 }
