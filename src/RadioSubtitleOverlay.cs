@@ -6,10 +6,10 @@ using System; using System.Drawing; using System.Drawing.Text; using System.Wind
   /// </summary>
   protected override bool ShowWithoutActivation{get{return true;}}
   /// <summary>
-  /// WS_EX_NOACTIVATE, WS_EX_TOOLWINDOW and WS_EX_TRANSPARENT keep the strip from activating, keep
-  /// it off Alt+Tab and let mouse clicks pass through it.
+  /// WS_EX_NOACTIVATE, WS_EX_TOOLWINDOW and WS_EX_TRANSPARENT with WS_EX_LAYERED keep the strip from
+  /// activating, keep it off Alt+Tab and let mouse clicks pass through it.
   /// </summary>
-  protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle|=0x08000000|0x00000080|0x00000020;return p;}}
+  protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle|=0x08000000|0x00000080|0x00000020|0x00080000;return p;}}
   /// <summary>
   /// The caption box is 58 px tall, and longer text is cut at a word with an ellipsis.
   /// </summary>

@@ -491,7 +491,7 @@ internal class RadioUI : Form
         // A single route is preselected. With several, the user must choose explicitly.
         if(routes.Count==1) choice.SelectedIndex=1; dialog.Controls.Add(choice);
         Button ok=new Button{Text="Use this filed plan",Left=330,Top=183,Width=210,Height=38};dialog.Controls.Add(ok);
-        ok.Click+=delegate{if(choice.SelectedIndex<0){MessageBox.Show(dialog,"Choose a route first.");return;}
+        ok.Click+=delegate{try{if(choice.SelectedIndex<0){MessageBox.Show(dialog,"Choose a route first.");return;}
           Dictionary<string,object> current=Read(Path.Combine(Root,"dtc-flight-plan.json"));
           // The plan file is re-read at the moment of choosing, and the selection is refused if
           // the digest, unit or either session changed since the dialog opened.
@@ -502,7 +502,7 @@ internal class RadioUI : Form
           string selectionPath=Path.Combine(Root,"dtc-selection.json"), temp=selectionPath+"."+Guid.NewGuid().ToString("N")+".tmp";
           try {File.WriteAllText(temp,Json.Serialize(new Dictionary<string,object>{{"digest",TextValue(view,"digest")},{"route",indices[choice.SelectedIndex]},{"unit_id",Convert.ToUInt64(view["unit_id"])},{"bridge_session",TextValue(view,"bridge_session")},{"transport_session",TextValue(view,"transport_session")}}),new UTF8Encoding(false));
             if(File.Exists(selectionPath))File.Replace(temp,selectionPath,null);else File.Move(temp,selectionPath);}finally{if(File.Exists(temp))File.Delete(temp);}
-          dialog.Close();};
+          dialog.Close();}catch(Exception error){MessageBox.Show(dialog,error.Message,"IFR flight plan",MessageBoxButtons.OK,MessageBoxIcon.Information);}};
         dialog.ShowDialog(this);
       }
     }
