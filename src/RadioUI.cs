@@ -105,7 +105,7 @@ internal class RadioUI : Form
     // Version, endpoint and key are all validated before anything is returned, so a bad code can
     // never reach Save. A numeric v of 1 becomes "1" through Convert.ToString, which is how the
     // self-test's integer passes.
-    if(TextValue(connection,"v")!="1" || !Endpoint(server) || !System.Text.RegularExpressions.Regex.IsMatch(secret,@"\A[0-9a-fA-F]{32,128}\z")) throw new Exception("The onboarding code has an invalid server address or authorization key.");
+    if(TextValue(connection,"v")!="1" || !Endpoint(server) || !Regex.IsMatch(secret,@"\A[0-9a-fA-F]{32,128}\z")) throw new Exception("The onboarding code has an invalid server address or authorization key.");
     // These are the defaults for a first connection. MergeConnection only uses them for keys the
     // previous config lacks.
     return new Dictionary<string,object>{{"server",server},{"pairing_key",secret},{"dcs_listen","127.0.0.1:49180"},{"dcs_send","127.0.0.1:49181"},{"intercom_ptt_kind","disabled"},{"intercom_ptt_vk",-1},{"intercom_joystick_id",-1},{"intercom_joystick_button",0},{"intercom_hid_path",""},{"intercom_hid_name",""},{"intercom_hid_usage",0},{"paused",false}};
