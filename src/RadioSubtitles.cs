@@ -221,8 +221,8 @@ internal sealed class RadioSubtitles : NativeWindow, IDisposable {
             if (newest == null || text.Length == 0 || now < at - 1000 || spoken < 0 || spoken > 120000) { overlay.Hide(); return; }
             // The end is finished_at_ms when set. Otherwise it is the start plus at least 1 s.
             // Subtitles stay for 6 s after the end.
-            long end = visibleUntil > 0 ? visibleUntil : at + Math.Max(1000, spoken), age2 = now - end;
-            if (age2 > 6000) { overlay.Hide(); return; }
+            long end = visibleUntil > 0 ? visibleUntil : at + Math.Max(1000, spoken), sinceEnd = now - end;
+            if (sinceEnd > 6000) { overlay.Hide(); return; }
             Rectangle game;
             if (!GameBounds(out game)) { overlay.Hide(); return; }
             var phrases = Phrases(text); if (phrases.Length == 0) { overlay.Hide(); return; }
@@ -237,7 +237,7 @@ internal sealed class RadioSubtitles : NativeWindow, IDisposable {
             overlay.SetBounds(bounds.X, bounds.Y, bounds.Width, bounds.Height);
             // Full opacity is 0.88. During the last 1200 ms of the 6000 ms after the end it fades
             // linearly, with a floor of 0.05. At 5400 ms it is 0.88*600/1200 = 0.44.
-            overlay.Opacity = age2 > 4800 ? Math.Max(0.05, 0.88 * (6000 - age2) / 1200d) : 0.88;
+            overlay.Opacity = sinceEnd > 4800 ? Math.Max(0.05, 0.88 * (6000 - sinceEnd) / 1200d) : 0.88;
             if (changed) overlay.Invalidate();
             if (!overlay.Visible) overlay.Show();
         } catch { overlay.Hide(); }
@@ -308,8 +308,7 @@ internal sealed class RadioSubtitles : NativeWindow, IDisposable {
             if (pinned) { transcript.Select(transcript.TextLength, 0); transcript.ScrollToCaret(); }
             else { start = Math.Min(start, transcript.TextLength); transcript.Select(start, Math.Min(length, transcript.TextLength - start)); SendMessage(transcript.Handle, 0x04DE, IntPtr.Zero, ref scroll); }
         }
-        string error;
-        if (notice != null) { error = Text(document, "last_error"); notice.Text = Text(document, "active") == "True" ? (error != "" ? "Subtitle delivery issue: " + error : "Only this aircraft's recognized calls and transmitted replies are shown. Ctrl + Shift + F10 hides subtitles. DCS borderless/windowed mode supported.") : "Radio disconnected. This session's transcript is retained until the next authenticated connection."; }
+        if (notice != null) { string error = Text(document, "last_error"); notice.Text = Text(document, "active") == "True" ? (error != "" ? "Subtitle delivery issue: " + error : "Only this aircraft's recognized calls and transmitted replies are shown. Ctrl + Shift + F10 hides subtitles. DCS borderless/windowed mode supported.") : "Radio disconnected. This session's transcript is retained until the next authenticated connection."; }
     }
     /// <summary>
     /// The timer stops first so no tick runs against a disposed overlay.
