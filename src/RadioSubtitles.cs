@@ -331,7 +331,7 @@ internal static class RadioSubtitleDemo {
             File.WriteAllText(Path.Combine(root, "captions.json"), json.Serialize(new { active = true, unit_id = 42, session = "local-subtitle-demo", updated_ms = now, entries }));
         });
         var form = new Form { Text = "ATLAS Radio · Local subtitle trial", ClientSize = new Size(1150, 720), BackColor = Color.FromArgb(27, 34, 38), StartPosition = FormStartPosition.CenterScreen, Font = new Font("Segoe UI", 12F) };
-        var title = new Label { Text = "LOCAL SUBTITLE TRIAL", Left = 40, Top = 30, Width = 800, Height = 45, ForeColor = Color.FromArgb(220, 184, 100), Font = new Font("Segoe UI", 22F) }; form.Controls.Add(title);
+        var title = new Label { Text = "LOCAL SUBTITLE TRIAL", Left = 40, Top = 30, Width = 800, Height = 45, ForeColor = RadioSubtitleOverlay.Gold, Font = new Font("Segoe UI", 22F) }; form.Controls.Add(title);
         var body = new Label { Text = "A desktop preview, not a live DCS flight.\nSubtitles fade, pass mouse clicks through and keep a transcript in Radio.\nCtrl + Shift + F10 hides or shows subtitles.", Left = 42, Top = 95, Width = 1050, Height = 100, ForeColor = Color.White }; form.Controls.Add(body);
         var subtitles = new RadioSubtitles(root, true);
         try {
