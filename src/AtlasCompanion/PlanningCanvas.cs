@@ -44,7 +44,7 @@ namespace AtlasCompanion {
     if(Sid!=null&&ShowSids)DrawProcedure(g,Sid,true);if(Star!=null&&ShowStars)DrawProcedure(g,Star,true);foreach(var p in Enroute)DrawPoint(g,p,ChartSymbols.Route,true);
     if(Selected!=null){DrawPoint(g,Selected,Brand.Ink,true);var sp=PointOf(GeoOf(Selected));using(var pen=new Pen(Brand.Ink,2))g.DrawEllipse(pen,sp.X-9,sp.Y-9,18,18);}
     // This strip covers the same 28 px that DrawPoint keeps clear.
-    using(var air=new SolidBrush(Color.White))g.FillRectangle(air,0,Height-28,Width,28);g.DrawString("SID: teal · STAR: purple · Airway: blue · Selected: amber",Font,Brushes.Black,8,Height-23);}
+    using(var legend=new SolidBrush(Color.White))g.FillRectangle(legend,0,Height-28,Width,28);g.DrawString("SID: teal · STAR: purple · Airway: blue · Selected: amber",Font,Brushes.Black,8,Height-23);}
   protected override void OnMouseDown(MouseEventArgs e){down=e.Location;base.OnMouseDown(e);}
   /// <summary>
   /// A press and release more than 5 px apart (x plus y) counts as a pan, not a click.
